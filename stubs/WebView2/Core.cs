@@ -63,11 +63,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        private readonly TextBox _display;
+        private readonly RichTextBox _display;
         private readonly List<Regex> _filters = new List<Regex>();
         private readonly List<string> _documentScripts = new List<string>();
 
-        internal CoreWebView2(CoreWebView2Environment environment, TextBox display)
+        internal CoreWebView2(CoreWebView2Environment environment, RichTextBox display)
         {
             Environment = environment;
             _display = display;
@@ -123,7 +123,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Show(string line)
         {
-            _display.AppendText(line.Replace("\r\n", "\n").Replace("\n", "\r\n") + "\r\n");
+            _display.AppendText(line + "\n");
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox _display = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        private readonly RichTextBox _display = new RichTextBox { ReadOnly = true, Dock = DockStyle.Fill };
         private readonly TextBox _post = new TextBox { Dock = DockStyle.Bottom };
 
         public WebView2()
