@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Drawing;
-using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -237,7 +236,6 @@ namespace SpringLab
 
                 if (msg.ContainsKey("name")) name = Convert.ToString(msg["name"]);
                 if (msg.ContainsKey("text")) text = Convert.ToString(msg["text"]);
-                if (msg.ContainsKey("mime")) Convert.ToString(msg["mime"]);
             }
             catch (Exception ex) { Complain("读取导出数据失败：" + ex.Message); return; }
 
