@@ -356,8 +356,7 @@ namespace SpringLab
         {
             if (_core == null) return;
             // Shows nothing unless the page defines __springlabToast.
-            var js = "window.__springlabToast && window.__springlabToast(" + Escape(message) + ");";
-            _core.ExecuteScriptAsync(js);
+            _core.ExecuteScriptAsync("window.__springlabToast && window.__springlabToast(" + Escape(message) + ");");
         }
 
         private void Complain(string message)
